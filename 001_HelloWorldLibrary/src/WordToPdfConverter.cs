@@ -17,6 +17,7 @@ using Color = System.Drawing.Color;
 using ThemeColorValues = DocumentFormat.OpenXml.Wordprocessing.ThemeColorValues;
 using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 using Drawing = DocumentFormat.OpenXml.Drawing;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 
 namespace HelloWorldLibrary
 {
