@@ -95,17 +95,16 @@ namespace HelloWorldLibrary
             switch (kind)
             {
                 case "rect":
-                    if (brush != null) gfx.DrawRectangle(pen, brush, box); else gfx.DrawRectangle(pen, box);
+                    gfx.DrawRectangle(pen, brush, box);
                     break;
                 case "roundrect":
                     // The corner radius is a sixth of the shorter side; the ellipse size is its
                     // diameter.
                     double diameter = Math.Min(width, height) / 3.0;
-                    var corner = new XSize(diameter, diameter);
-                    if (brush != null) gfx.DrawRoundedRectangle(pen, brush, box, corner); else gfx.DrawRoundedRectangle(pen, box, corner);
+                    gfx.DrawRoundedRectangle(pen, brush, box, new XSize(diameter, diameter));
                     break;
                 case "oval":
-                    if (brush != null) gfx.DrawEllipse(pen, brush, box); else gfx.DrawEllipse(pen, box);
+                    gfx.DrawEllipse(pen, brush, box);
                     break;
                 default:
                     gfx.DrawLine(pen, margin + lineFrom.X, yPosition + lineFrom.Y, margin + lineTo.X, yPosition + lineTo.Y);

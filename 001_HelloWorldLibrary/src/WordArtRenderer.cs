@@ -62,7 +62,7 @@ namespace HelloWorldLibrary
             var measureFont = new XFont(family, MeasureSize, style);
             var graphics = gfx;
             double widest = lines.Max(l => graphics.MeasureString(l, measureFont).Width);
-            double fitToWidth = widest > 0 ? width / widest : double.MaxValue;
+            double fitToWidth = width / widest;
             double fitToHeight = height / (lines.Count * measureFont.Height);
             var font = new XFont(family, MeasureSize * Math.Min(fitToWidth, fitToHeight), style);
 
