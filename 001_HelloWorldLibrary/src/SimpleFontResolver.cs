@@ -71,8 +71,8 @@ namespace HelloWorldLibrary
         }
 
         /// <summary>
-        /// Reads the family (name id 1) and subfamily (name id 2) from the font's name table,
-        /// preferring the Windows English records over the Macintosh ones.
+        /// Reads the family (name id 1) and subfamily (name id 2) from the font's name table, in
+        /// its Windows English records.
         /// </summary>
         private static (string family, string subfamily) ReadNames(string path)
         {
@@ -93,7 +93,6 @@ namespace HelloWorldLibrary
                     long stringsStart = tableStart + ReadUInt16(reader);
 
                     string family = null, subfamily = null;
-                    bool familyFromWindows = false, subfamilyFromWindows = false;
                     for (int r = 0; r < count; r++)
                     {
                         reader.BaseStream.Position = tableStart + 6 + r * 12;
@@ -101,23 +100,11 @@ namespace HelloWorldLibrary
                         ReadUInt16(reader); // encoding
                         int language = ReadUInt16(reader);
                         int nameId = ReadUInt16(reader), length = ReadUInt16(reader), offset = ReadUInt16(reader);
-                        bool windows = platform == 3 && language == 0x409;
-                        if (!windows && !(platform == 1 && language == 0)) continue;
-                        if (nameId != 1 && nameId != 2) continue;
+                        if (platform != 3 || language != 0x409 || (nameId != 1 && nameId != 2)) continue;
 
                         reader.BaseStream.Position = stringsStart + offset;
-                        byte[] bytes = reader.ReadBytes(length);
-                        string value = windows ? Encoding.BigEndianUnicode.GetString(bytes) : Encoding.ASCII.GetString(bytes);
-                        if (nameId == 1 && (family == null || (windows && !familyFromWindows)))
-                        {
-                            family = value;
-                            familyFromWindows = windows;
-                        }
-                        else if (nameId == 2 && (subfamily == null || (windows && !subfamilyFromWindows)))
-                        {
-                            subfamily = value;
-                            subfamilyFromWindows = windows;
-                        }
+                        string value = Encoding.BigEndianUnicode.GetString(reader.ReadBytes(length));
+                        if (nameId == 1) family = value; else subfamily = value;
                     }
                     return (family, subfamily);
                 }
