@@ -45,9 +45,9 @@ namespace HelloWorldLibrary
             else
             {
                 // The DrawingML copy wins where a run holds both, so VML is read only without one.
-                // The shape's own textpath, not that of a v:shapetype standing before it in the run.
-                var shape = run.Descendants<Vml.Shape>().FirstOrDefault(s => s.Elements<Vml.TextPath>().Any());
-                var textPath = shape?.GetFirstChild<Vml.TextPath>();
+                // A shape's own textpath, not that of a v:shapetype standing before it in the run.
+                var textPath = run.Descendants<Vml.TextPath>().FirstOrDefault(t => t.Parent is Vml.Shape);
+                var shape = textPath?.Parent as Vml.Shape;
                 if (shape == null || !ShapeRenderer.VmlSize(shape.Style?.Value, out width, out height)) return false;
 
                 lines = new List<string> { textPath.String?.Value ?? string.Empty };
