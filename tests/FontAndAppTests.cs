@@ -34,7 +34,7 @@ namespace Tests
         {
             string docx = Docx.Write(Docx.Paragraph("From the example"));
             string pdf = Path.ChangeExtension(docx, ".pdf");
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe");
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(FontAndAppTests).Assembly.Location), "Example.exe");
             bool onMono = Type.GetType("Mono.Runtime") != null;
             var start = new ProcessStartInfo(onMono ? "mono" : exe, $"{(onMono ? $"\"{exe}\" " : "")}\"{docx}\" \"{pdf}\"")
             {
