@@ -15,7 +15,7 @@ namespace Tests
         {
             // Word writes the shape type, with a textpath of its own, before the first WordArt.
             string body = "<w:p><w:r><w:pict><v:shapetype id=\"t136\" coordsize=\"21600,21600\"><v:textpath on=\"t\" fitshape=\"t\"/></v:shapetype>" +
-                          "<v:shape type=\"#t136\" style=\"width:300pt;height:60pt\" fillcolor=\"#0000FF\">" +
+                          "<v:shape type=\"#t136\" style=\"width:300pt;height:60pt\" fillcolor=\"blue\">" +
                           "<v:textpath style=\"font-family:&quot;DejaVu Sans&quot;\" string=\"Big Words\"/></v:shape></w:pict></w:r></w:p>";
 
             var words = Docx.Words(Docx.ConvertToPdf(Docx.Write(body)));

@@ -165,14 +165,15 @@ namespace HelloWorldLibrary
         }
 
         /// <summary>
-        /// Reads a hex colour as the converter does, with a leading '#' added. VML may follow it
-        /// with a palette index ("#ff0000 [3204]"), which is dropped. Null when unreadable.
+        /// Reads a hex colour as the converter does, with a leading '#' added, or a named VML colour
+        /// ("silver"). VML may follow it with a palette index ("#ff0000 [3204]"), which is dropped.
+        /// Null when unreadable.
         /// </summary>
         internal static XColor? ColorFromHex(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return null;
             string hex = value.Trim().Split(' ')[0];
-            if (!hex.StartsWith("#")) hex = "#" + hex;
+            if (hex.All(Uri.IsHexDigit)) hex = "#" + hex;
             try
             {
                 var c = System.Drawing.ColorTranslator.FromHtml(hex);
