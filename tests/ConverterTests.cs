@@ -131,7 +131,10 @@ namespace Tests
         public void ConvertToPdfBytes_ReturnsThePdf()
         {
             string docx = Docx.Write(Docx.Paragraph("In memory"));
+            var tempFiles = Directory.GetFiles(Path.GetTempPath());
             byte[] bytes = new WordToPdfConverter().ConvertToPdfBytes(docx);
+
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
 
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
             string copy = Path.ChangeExtension(docx, ".copy.pdf");

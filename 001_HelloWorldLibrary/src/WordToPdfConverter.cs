@@ -153,9 +153,10 @@ namespace HelloWorldLibrary
 
         public byte[] ConvertToPdfBytes(string wordFilePath)
         {
-            // The PDF is written to a temporary path, read back, and removed in finally even when
-            // conversion throws.
-            string tempPdfPath = Path.GetTempFileName() + ".pdf";
+            // The PDF is written beside the empty file that GetTempFileName reserves, read back,
+            // and both are removed in finally even when conversion throws.
+            string tempPath = Path.GetTempFileName();
+            string tempPdfPath = tempPath + ".pdf";
             try
             {
                 ConvertToPdf(wordFilePath, tempPdfPath);
@@ -164,6 +165,7 @@ namespace HelloWorldLibrary
             finally
             {
                 if (File.Exists(tempPdfPath)) File.Delete(tempPdfPath);
+                File.Delete(tempPath);
             }
         }
 
