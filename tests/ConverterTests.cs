@@ -69,9 +69,15 @@ namespace Tests
         {
             string Cell(string text) => $"<w:tc><w:p><w:r><w:t>{text}</w:t></w:r></w:p></w:tc>";
             string body = "<w:tbl><w:tr>" + Cell("a1") + Cell("b1") + Cell("c1") + "</w:tr><w:tr>" +
-                          Cell("a2") + Cell("b2") + Cell("c2") + "</w:tr></w:tbl>";
+                          Cell("a2") + Cell("b2") + Cell("c2") + "</w:tr><w:tr>" +
+                          "<w:tc><w:p><w:r><w:t>above</w:t></w:r><w:r><w:br/><w:t>below</w:t></w:r></w:p></w:tc>" +
+                          "<w:tc><w:p><w:r><w:tab/><w:t>tabbed</w:t></w:r></w:p></w:tc>" + Cell("c3") + "</w:tr></w:tbl>";
 
-            Assert.Equal("a1 b1 c1 a2 b2 c2", Docx.Text(Docx.ConvertToPdf(Docx.Write(body))));
+            var words = Docx.Words(Docx.ConvertToPdf(Docx.Write(body)));
+            Assert.Equal("a1 b1 c1 a2 b2 c2 above tabbed c3 below", string.Join(" ", words.Select(w => w.Text)));
+            var box = words.ToDictionary(w => w.Text, w => w.BoundingBox);
+            Assert.True(box["above"].Bottom > box["below"].Top);
+            Assert.True(box["tabbed"].Left > box["b1"].Left + 5);
         }
 
         [Fact]

@@ -1567,7 +1567,6 @@ namespace HelloWorldLibrary
                     if (run.Elements<Wordprocessing.Break>().Any())
                     {
                         FinishLine(ref layout, ref currentLine);
-                        continue;
                     }
 
                     if (run.Elements<Wordprocessing.TabChar>().Any())
@@ -1578,7 +1577,7 @@ namespace HelloWorldLibrary
                         // Wrapping happens only when the line already holds something, so an
                         // over-wide word takes a line of its own instead of looping.
                         if (currentLine.Width + seg.Width > maxWidth && currentLine.Segments.Count > 0) FinishLine(ref layout, ref currentLine);
-                        currentLine.Segments.Add(seg); currentLine.Width += seg.Width; continue;
+                        currentLine.Segments.Add(seg); currentLine.Width += seg.Width;
                     }
 
                     string instr = run.GetFirstChild<Wordprocessing.Text>()?.Text;
