@@ -39,6 +39,22 @@ namespace Tests
             Assert.Equal(12.0, words.Single(w => w.Text == "Red").Letters[0].PointSize, 1);
         }
 
+        [Fact]
+        public void Paragraphs_CentredRunsFollowEachOtherAndBordersAreDrawn()
+        {
+            string body = "<w:p><w:pPr><w:jc w:val=\"center\"/></w:pPr><w:r><w:t xml:space=\"preserve\">Centred </w:t></w:r>" +
+                          "<w:r><w:rPr><w:b/></w:rPr><w:t>line</w:t></w:r></w:p>" +
+                          "<w:p><w:pPr><w:pBdr><w:top w:val=\"single\" w:sz=\"16\" w:color=\"FF0000\"/></w:pBdr></w:pPr>" +
+                          "<w:r><w:t>Bordered</w:t></w:r></w:p>";
+
+            string pdf = Docx.ConvertToPdf(Docx.Write(body));
+
+            var words = Docx.Words(pdf);
+            Assert.Equal("Centred line Bordered", string.Join(" ", words.Select(w => w.Text)));
+            Assert.True(words[1].BoundingBox.Left >= words[0].BoundingBox.Right);
+            Assert.Matches("1 0 0 RG\n(.*\n)?50 \\S+ m\n545 \\S+ l\nS", string.Join("\n", Docx.Pages(pdf)[0].Operations));
+        }
+
         private static string Level(int index, string format, string text) =>
             $"<w:lvl w:ilvl=\"{index}\"><w:start w:val=\"1\"/><w:numFmt w:val=\"{format}\"/><w:lvlText w:val=\"{text}\"/></w:lvl>";
 

@@ -387,11 +387,11 @@ namespace HelloWorldLibrary
             // top border of paragraph (if any)
             var (topBorder, bottomBorder) = GetEffectiveParagraphBorders(paragraph, wordDoc);
 
-            // A border is drawn only when colour, size and theme colour are all present. A border
-            // with an explicit colour but no theme colour is skipped.
-            if (topBorder != null && topBorder.Color != null && topBorder.Size != null && topBorder.ThemeColor != null)
+            // A border is drawn when colour and size are present. PenFromBorder falls back to the
+            // theme colour, then black, for an "auto" colour.
+            if (topBorder != null && topBorder.Color != null && topBorder.Size != null)
             {
-                var top = PenFromBorder(topBorder.Color, topBorder.Size, topBorder.ThemeColor);
+                var top = PenFromBorder(topBorder.Color, topBorder.Size, topBorder.ThemeColor?.Value);
                 if (top != null)
                 {
                     double x1 = DefaultMargin;
@@ -627,15 +627,15 @@ namespace HelloWorldLibrary
                         double totalW = 0;
                         for (int k = startIdx; k < endExclusive; k++) totalW += segments[k].size.Width;
 
-                        // A line that continues after earlier runs starts at the cursor. Only
-                        // Center and Right recompute the start from wrapLeftX.
+                        // A line that continues after earlier runs starts at the cursor. Center
+                        // and Right recompute the start from wrapLeftX only on an empty line.
                         double lineStartX = xCursor;                                 // left edge for this line
                         double lineLimitW = Math.Max(0, contentWidth - wrapLeftX);   // available width for this line
 
                         // Use the *effective* justification (paragraph -> ... -> style chain)
-                        if (inheritedJc == Wordprocessing.JustificationValues.Center)
+                        if (xCursor <= wrapLeftX && inheritedJc == Wordprocessing.JustificationValues.Center)
                             lineStartX = wrapLeftX + Math.Max(0, (lineLimitW - totalW) / 2.0);
-                        else if (inheritedJc == Wordprocessing.JustificationValues.Right)
+                        else if (xCursor <= wrapLeftX && inheritedJc == Wordprocessing.JustificationValues.Right)
                             lineStartX = wrapLeftX + Math.Max(0, lineLimitW - totalW);
                         // otherwise the line starts at the cursor
 
@@ -808,9 +808,9 @@ namespace HelloWorldLibrary
                 yPosition = baselineY + currentFont.Height * DefaultLineSpacingFactor + DefaultParaSpacingAfter + spacingAfter;
 
             // bottom border of paragraph (if any)
-            if (bottomBorder != null && bottomBorder.Color != null && bottomBorder.Size != null && bottomBorder.ThemeColor != null)
+            if (bottomBorder != null && bottomBorder.Color != null && bottomBorder.Size != null)
             {
-                var pen = PenFromBorder(bottomBorder.Color, bottomBorder.Size, bottomBorder.ThemeColor);
+                var pen = PenFromBorder(bottomBorder.Color, bottomBorder.Size, bottomBorder.ThemeColor?.Value);
                 if (pen != null)
                 {
                     double x1 = DefaultMargin;
