@@ -805,7 +805,7 @@ namespace HelloWorldLibrary
             if (IsListItem(paragraph, numberingDefinitions, wordDoc))
                 yPosition = baselineY + currentFont.Height * DefaultLineSpacingFactor;
             else
-                yPosition = baselineY + currentFont.Height * DefaultLineSpacingFactor + DefaultParaSpacingAfter + spacingAfter;
+                yPosition = baselineY + currentFont.Height * DefaultLineSpacingFactor + spacingAfter;
 
             // bottom border of paragraph (if any)
             if (bottomBorder != null && bottomBorder.Color != null && bottomBorder.Size != null)
