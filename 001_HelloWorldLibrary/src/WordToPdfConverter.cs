@@ -67,6 +67,9 @@ namespace HelloWorldLibrary
         {
             if (!File.Exists(wordFilePath))
                 throw new FileNotFoundException($"Word file not found: {wordFilePath}");
+            // Style ids belong to one document, so the style caches start empty for each one.
+            _styleColorCache.Clear();
+            _styleFontSizeCache.Clear();
 
             PdfDocument pdf = new PdfDocument();
             pdf.Info.Title = Path.GetFileNameWithoutExtension(wordFilePath);
