@@ -432,9 +432,9 @@ namespace HelloWorldLibrary
 
                         // PDF annotation rectangles use a bottom-up y axis, while XGraphics draws
                         // top-down. The baseline is flipped against the page height, and the box
-                        // spans one font height below the flipped value.
+                        // spans one font height up from the descent below the flipped value.
                         double pdfY = page.Height.Point - baselineY;
-                        var linkRect = new XRect(xCursor, pdfY - linkFont.Height, size.Width, linkFont.Height);
+                        var linkRect = new XRect(xCursor, pdfY - ApproxDescent(linkFont), size.Width, linkFont.Height);
                         var rect = new PdfRectangle(linkRect);
                         var linkAnnotation = new PdfLinkAnnotation
                         {
