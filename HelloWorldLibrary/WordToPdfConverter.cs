@@ -915,10 +915,10 @@ namespace HelloWorldLibrary
 
         private bool IsHeading(Wordprocessing.Paragraph paragraph)
         {
-            var styleVaClid = paragraph.ParagraphProperties?.ParagraphStyleId?.Val;
+            var styleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val;
             // Any style id containing "heading", in any case, uses the 16 pt bold heading font for
             // line pitch.
-            return styleVaClid != null && styleVaClid.ToString().ToLower().Contains("heading");
+            return styleId != null && styleId.ToString().ToLower().Contains("heading");
         }
 
         /// <summary>
