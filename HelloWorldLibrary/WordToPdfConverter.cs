@@ -278,10 +278,9 @@ namespace HelloWorldLibrary
 
             Wordprocessing.JustificationValues? inheritedJc =
                 GetEffectiveJustification(paragraph, wordDoc);
-            // Despite the name, isJustify is true only for Center and Right. Both-justified text
-            // is laid out like left-aligned text. This flag also decides whether hyperlinks get
-            // their own pass and whether nested runs are collected.
-            bool isJustify = (inheritedJc == Wordprocessing.JustificationValues.Center
+            // Both-justified text is laid out like left-aligned text. This flag also decides
+            // whether hyperlinks get their own pass and whether nested runs are collected.
+            bool isCenteredOrRight = (inheritedJc == Wordprocessing.JustificationValues.Center
                            || inheritedJc == Wordprocessing.JustificationValues.Right);
 
             // Draw bullet/number
@@ -407,7 +406,7 @@ namespace HelloWorldLibrary
             }
 
             // hyperlinks (if any, on first line)
-            if (!isJustify)
+            if (!isCenteredOrRight)
             {
                 foreach (var hyperlink in paragraph.Elements<Wordprocessing.Hyperlink>())
                 {
@@ -464,7 +463,7 @@ namespace HelloWorldLibrary
             }
 
             // Runs (comments, breaks, images, inline formatted text)
-            var runs = isJustify
+            var runs = isCenteredOrRight
                 ? paragraph.Descendants<Wordprocessing.Run>()   // scoop runs inside smart tags/inline content
                 : paragraph.Elements<Wordprocessing.Run>();   // direct runs only
 
@@ -478,7 +477,7 @@ namespace HelloWorldLibrary
                     baselineY += lineHeight;
                 }
 
-                if (run.Elements<Wordprocessing.TabChar>().Any() && !isJustify)
+                if (run.Elements<Wordprocessing.TabChar>().Any() && !isCenteredOrRight)
                 {
                     // A tab in a direct run moves the cursor a fixed 30 pt. The tab segments added
                     // below add four spaces more.
