@@ -250,9 +250,8 @@ namespace HelloWorldLibrary
             // effective indentation and justification
             var (paraIndLeft, paraIndRight, firstLine, hanging) = GetEffectiveIndentation(paragraph, wordDoc);
             double rightIndent = paraIndRight;
-            // contentWidth is an absolute right edge, the page width less the margin and right
-            // indent, not a width.
-            double contentWidth = page.Width.Point - DefaultMargin - rightIndent;
+            // The right edge is the page width less the margin and right indent.
+            double contentRight = page.Width.Point - DefaultMargin - rightIndent;
 
             double wrapLeftX = contentLeft;
             double firstLineX = DefaultMargin;
@@ -271,7 +270,7 @@ namespace HelloWorldLibrary
 
             // If wrapLeftX passes the right edge the width clamps to zero, and the forced-token
             // rule then puts one token per line.
-            double lineWidth = Math.Max(0, contentWidth - wrapLeftX);
+            double lineWidth = Math.Max(0, contentRight - wrapLeftX);
             double xCursor = wrapLeftX;
 
             double baselineY = yPosition;
@@ -612,7 +611,7 @@ namespace HelloWorldLibrary
                         int endExclusive = startIdx;
 
                         while (endExclusive < segments.Count &&
-                               xCursor + lineW + segments[endExclusive].size.Width <= wrapLeftX + (contentWidth - wrapLeftX))
+                               xCursor + lineW + segments[endExclusive].size.Width <= wrapLeftX + (contentRight - wrapLeftX))
                         {
                             lineW += segments[endExclusive].size.Width;
                             endExclusive++;
@@ -632,7 +631,7 @@ namespace HelloWorldLibrary
                         // A line that continues after earlier runs starts at the cursor. Center
                         // and Right recompute the start from wrapLeftX only on an empty line.
                         double lineStartX = xCursor;                                 // left edge for this line
-                        double lineLimitW = Math.Max(0, contentWidth - wrapLeftX);   // available width for this line
+                        double lineLimitW = Math.Max(0, contentRight - wrapLeftX);   // available width for this line
 
                         // Use the *effective* justification (paragraph -> ... -> style chain)
                         if (xCursor <= wrapLeftX && inheritedJc == Wordprocessing.JustificationValues.Center)
