@@ -483,8 +483,8 @@ namespace HelloWorldLibrary
                     xCursor += 30;
                 }
 
-                var instrText = run.GetFirstChild<Wordprocessing.Text>()?.Text;
-                if (!string.IsNullOrEmpty(instrText))
+                var runText = run.GetFirstChild<Wordprocessing.Text>()?.Text;
+                if (!string.IsNullOrEmpty(runText))
                 {
                     // ---- READ RUN PROPERTIES ----
                     var rp = run.RunProperties;
@@ -567,7 +567,7 @@ namespace HelloWorldLibrary
                         segments.Add(("    ", m, XBrushes.Transparent, null));
                     }
 
-                    var words = instrText.Split(' ');
+                    var words = runText.Split(' ');
                     for (int i = 0; i < words.Length; i++)
                     {
                         // The space that split the words is re-appended to every word except the
@@ -1581,8 +1581,8 @@ namespace HelloWorldLibrary
                         currentLine.Segments.Add(seg); currentLine.Width += seg.Width;
                     }
 
-                    string instr = run.GetFirstChild<Wordprocessing.Text>()?.Text;
-                    if (string.IsNullOrEmpty(instr)) continue;
+                    string runText = run.GetFirstChild<Wordprocessing.Text>()?.Text;
+                    if (string.IsNullOrEmpty(runText)) continue;
 
                     var rp = run.RunProperties;
                     bool isBold = rp?.Bold != null || rp?.BoldComplexScript != null;
@@ -1616,7 +1616,7 @@ namespace HelloWorldLibrary
                         else if (rp.Highlight != null) shading = BrushFromHighlight(rp.Highlight.Val);
                     }
 
-                    string[] words = instr.Split(' ');
+                    string[] words = runText.Split(' ');
                     for (int i = 0; i < words.Length; i++)
                     {
                         string w = words[i] + (i < words.Length - 1 ? " " : "");
