@@ -749,10 +749,10 @@ namespace HelloWorldLibrary
 
 
                 // image processing
-                var imageIdentifier = run.Descendants<DocumentFormat.OpenXml.Drawing.Blip>().FirstOrDefault();
-                if (imageIdentifier != null)
+                var blip = run.Descendants<DocumentFormat.OpenXml.Drawing.Blip>().FirstOrDefault();
+                if (blip != null)
                 {
-                    baselineY = ProcessImage(imageIdentifier, wordDoc, ref page, ref gfx, ref baselineY);
+                    baselineY = ProcessImage(blip, wordDoc, ref page, ref gfx, ref baselineY);
                     // After a drawing image the cursor returns to the content's left edge, and
                     // text resumes below the image.
                     xCursor = contentLeft;
@@ -1142,15 +1142,15 @@ namespace HelloWorldLibrary
             if (numId.HasValue && levelId.HasValue)
             {
                 int numberingId = numId.Value;
-                int levelId1 = levelId.Value;
+                int levelIndex = levelId.Value;
 
                 if (numberingDefinitions.TryGetValue(numberingId, out var levels)
-                    && levels.TryGetValue(levelId1, out var levelInfo))
+                    && levels.TryGetValue(levelIndex, out var levelInfo))
                 {
                     if (!currentListCounters.ContainsKey(numberingId))
                         currentListCounters[numberingId] = new Dictionary<int, int>();
 
-                    for (int level = 0; level <= levelId1; level++)
+                    for (int level = 0; level <= levelIndex; level++)
                     {
                         if (!currentListCounters[numberingId].ContainsKey(level))
                             currentListCounters[numberingId][level] = levels[level].StartNumber - 1;
@@ -1158,15 +1158,15 @@ namespace HelloWorldLibrary
 
                     // Only the paragraph's own level advances. Its ancestors keep their current
                     // values, so "%1" in a nested label shows the parent's running number.
-                    currentListCounters[numberingId][levelId1]++;
+                    currentListCounters[numberingId][levelIndex]++;
 
                     // Deeper levels restart from 0 rather than their StartNumber. The next deeper
                     // item therefore always numbers 1.
-                    foreach (var deeperLevel in currentListCounters[numberingId].Keys.Where(k => k > levelId1).ToList())
+                    foreach (var deeperLevel in currentListCounters[numberingId].Keys.Where(k => k > levelIndex).ToList())
                         currentListCounters[numberingId][deeperLevel] = 0;
 
                     string listText = levelInfo.LevelTextFormat;
-                    for (int level = 0; level <= levelId1; level++)
+                    for (int level = 0; level <= levelIndex; level++)
                     {
                         if (currentListCounters[numberingId].TryGetValue(level, out int numberValue))
                         {
@@ -1260,13 +1260,13 @@ namespace HelloWorldLibrary
         }
 
         // ---------- image helper ----------
-        private double ProcessImage(Drawing.Blip graphic, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double yPosition)
+        private double ProcessImage(Drawing.Blip blip, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double yPosition)
         {
             // Missing images leave the position unchanged.
-            if (graphic == null || graphic.Embed == null) return yPosition;
+            if (blip == null || blip.Embed == null) return yPosition;
             try
             {
-                var imagePart = wordDoc.MainDocumentPart?.GetPartById(graphic.Embed.Value) as ImagePart;
+                var imagePart = wordDoc.MainDocumentPart?.GetPartById(blip.Embed.Value) as ImagePart;
                 if (imagePart == null) return yPosition;
                 using (var imageStream = imagePart.GetStream())
                 using (var image = System.Drawing.Image.FromStream(imageStream))
@@ -1283,7 +1283,7 @@ namespace HelloWorldLibrary
 
 
                     // 1) Try inline <wp:inline> or anchored <wp:anchor> size
-                    var drawing = graphic.Ancestors<Wordprocessing.Drawing>().FirstOrDefault();
+                    var drawing = blip.Ancestors<Wordprocessing.Drawing>().FirstOrDefault();
                     Drawing.Wordprocessing.Extent extent = null;
 
                     if (drawing != null)
@@ -1319,7 +1319,7 @@ namespace HelloWorldLibrary
                     else
                     {
                         // 3) Legacy VML fallback via style width/height (pt/px)
-                        var imageData = graphic.Ancestors<DocumentFormat.OpenXml.Vml.ImageData>().FirstOrDefault();
+                        var imageData = blip.Ancestors<DocumentFormat.OpenXml.Vml.ImageData>().FirstOrDefault();
                         var vmlShape = imageData?.Parent as DocumentFormat.OpenXml.Vml.Shape;
                         if (vmlShape != null)
                         {
