@@ -325,10 +325,10 @@ namespace HelloWorldLibrary
                 }
                 else
                 {
-                    var paraStyle = wordDoc.MainDocumentPart?.StyleDefinitionsPart;
+                    var stylesPart = wordDoc.MainDocumentPart?.StyleDefinitionsPart;
                     var styleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val;
-                    var pStyle = (styleId != null && paraStyle != null)
-                        ? paraStyle.Styles?.Elements<Wordprocessing.Style>().FirstOrDefault(s => s.StyleId == styleId)
+                    var pStyle = (styleId != null && stylesPart != null)
+                        ? stylesPart.Styles?.Elements<Wordprocessing.Style>().FirstOrDefault(s => s.StyleId == styleId)
                         : null;
 
                     var br = BrushFromWordColor(pStyle?.StyleRunProperties?.Color);
