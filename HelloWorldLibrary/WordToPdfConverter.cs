@@ -268,9 +268,6 @@ namespace HelloWorldLibrary
                 wrapLeftX = Math.Max(DefaultMargin, firstLineX + firstLineInd);
             }
 
-            // If wrapLeftX passes the right edge the width clamps to zero, and the forced-token
-            // rule then puts one token per line.
-            double lineWidth = Math.Max(0, contentRight - wrapLeftX);
             double xCursor = wrapLeftX;
 
             double baselineY = yPosition;
@@ -824,7 +821,7 @@ namespace HelloWorldLibrary
                 }
             }
 
-            return (double)yPosition;
+            return yPosition;
         }
 
         // ---------- helpers ----------
@@ -837,9 +834,7 @@ namespace HelloWorldLibrary
             // A style with no colour is cached as null, so the lookup is not repeated for it.
             if (_styleColorCache.TryGetValue(paraStyleId.ToString(), out var cached)) return cached;
 
-            Wordprocessing.Style style = null;
-            var styleId = paraStyleId;
-            style = stylesPart.Styles.Elements<Wordprocessing.Style>().FirstOrDefault(s => s.StyleId == styleId);
+            var style = stylesPart.Styles.Elements<Wordprocessing.Style>().FirstOrDefault(s => s.StyleId == paraStyleId);
 
             var color = style?.StyleRunProperties?.Color?.Val;
             _styleColorCache[paraStyleId.ToString()] = color?.ToString();
@@ -1501,7 +1496,7 @@ namespace HelloWorldLibrary
                 double thickness = 1.0;
                 // Border size is in eighths of a point, with a floor of 0.25 pt. For example, sz 4
                 // gives 0.5 pt, sz 12 gives 1.5 pt, and sz 1 is raised to 0.25.
-                if (size != null && size.HasValue) thickness = Math.Max(0.25, (double)size.Value / 8.0);
+                if (size != null && size.HasValue) thickness = Math.Max(0.25, size.Value / 8.0);
                 XColor c;
                 // "auto" and empty colours fall through to the theme colour, then to black.
                 if (!string.IsNullOrWhiteSpace(colorHex) && !colorHex.Equals("auto", StringComparison.OrdinalIgnoreCase))
