@@ -17,7 +17,6 @@ using Color = System.Drawing.Color;
 using ThemeColorValues = DocumentFormat.OpenXml.Wordprocessing.ThemeColorValues;
 using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 using Drawing = DocumentFormat.OpenXml.Drawing;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 
 namespace HelloWorldLibrary
 {
@@ -79,10 +78,10 @@ namespace HelloWorldLibrary
 
             // Base fonts
             XFont regularFont = new XFont("Arial", 12);
-            XFont boldFont = new XFont("Arial", 12, XFontStyle.Bold);
-            XFont italicFont = new XFont("Arial", 12, XFontStyle.Italic);
-            XFont boldItalicFont = new XFont("Arial", 12, XFontStyle.BoldItalic);
-            XFont headingFont = new XFont("Arial", 16, XFontStyle.Bold);
+            XFont boldFont = new XFont("Arial", 12, XFontStyleEx.Bold);
+            XFont italicFont = new XFont("Arial", 12, XFontStyleEx.Italic);
+            XFont boldItalicFont = new XFont("Arial", 12, XFontStyleEx.BoldItalic);
+            XFont headingFont = new XFont("Arial", 16, XFontStyleEx.Bold);
 
             double yPosition = DefaultMargin;
 
@@ -363,10 +362,10 @@ namespace HelloWorldLibrary
                 }
 
                 XFont symbolFont =
-                    (symBold && symItalic) ? GetFont(symbolFamily, symbolSize, XFontStyle.BoldItalic) :
-                    symBold ? GetFont(symbolFamily, symbolSize, XFontStyle.Bold) :
-                    symItalic ? GetFont(symbolFamily, symbolSize, XFontStyle.Italic) :
-                    GetFont(symbolFamily, symbolSize, XFontStyle.Regular);
+                    (symBold && symItalic) ? GetFont(symbolFamily, symbolSize, XFontStyleEx.BoldItalic) :
+                    symBold ? GetFont(symbolFamily, symbolSize, XFontStyleEx.Bold) :
+                    symItalic ? GetFont(symbolFamily, symbolSize, XFontStyleEx.Italic) :
+                    GetFont(symbolFamily, symbolSize, XFontStyleEx.Regular);
 
                 var symSize = gfx.MeasureString(listSymbol, symbolFont);
                 gfx.DrawString(listSymbol, symbolFont, symbolColor, new XPoint(pageLeft, baselineY));
@@ -525,10 +524,10 @@ namespace HelloWorldLibrary
                     }
 
                     // pick STYLE with bold+italic intact
-                    XFont runFont = GetFont(family, size, XFontStyle.Regular);
-                    if (isBold && isItalic) runFont = GetFont(family, size, XFontStyle.BoldItalic);
-                    else if (isBold) runFont = GetFont(family, size, XFontStyle.Bold);
-                    else if (isItalic) runFont = GetFont(family, size, XFontStyle.Italic);
+                    XFont runFont = GetFont(family, size, XFontStyleEx.Regular);
+                    if (isBold && isItalic) runFont = GetFont(family, size, XFontStyleEx.BoldItalic);
+                    else if (isBold) runFont = GetFont(family, size, XFontStyleEx.Bold);
+                    else if (isItalic) runFont = GetFont(family, size, XFontStyleEx.Italic);
 
                     // superscript / subscript handling (baseline shifts and smaller size)
                     double yShift = 0.0;
@@ -895,7 +894,7 @@ namespace HelloWorldLibrary
             return result;
         }
 
-        private XFont GetFont(string family, double size, XFontStyle style)
+        private XFont GetFont(string family, double size, XFontStyleEx style)
         {
             // Sizes are rounded to three decimals in the key, so 10.5 pt bold Arial maps to
             // "Arial|10.5|1". Family comparison ignores case through the dictionary comparer.
@@ -1590,10 +1589,10 @@ namespace HelloWorldLibrary
 
                     // Cell text is always Arial at the run's half-point size or 12 pt. Style fonts
                     // and colours are not consulted here.
-                    XFont runFont = new XFont("Arial", size, XFontStyle.Regular);
-                    if (isBold && isItalic) runFont = new XFont("Arial", size, XFontStyle.BoldItalic);
-                    else if (isBold) runFont = new XFont("Arial", size, XFontStyle.Bold);
-                    else if (isItalic) runFont = new XFont("Arial", size, XFontStyle.Italic);
+                    XFont runFont = new XFont("Arial", size, XFontStyleEx.Regular);
+                    if (isBold && isItalic) runFont = new XFont("Arial", size, XFontStyleEx.BoldItalic);
+                    else if (isBold) runFont = new XFont("Arial", size, XFontStyleEx.Bold);
+                    else if (isItalic) runFont = new XFont("Arial", size, XFontStyleEx.Italic);
 
                     XBrush brush = XBrushes.Black;
                     if (rp?.Color != null && !string.IsNullOrEmpty(rp.Color.Val))
