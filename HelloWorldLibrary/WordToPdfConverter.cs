@@ -508,19 +508,19 @@ namespace HelloWorldLibrary
                     // when the family was missing.
                     if (string.IsNullOrEmpty(family))
                     {
-                        var chRpCF = GetRunStyleRunProperties(run, wordDoc);
-                        family = chRpCF?.RunFonts?.Ascii?.Value ?? chRpCF?.RunFonts?.HighAnsi?.Value ?? family;
+                        var charStyleRp = GetRunStyleRunProperties(run, wordDoc);
+                        family = charStyleRp?.RunFonts?.Ascii?.Value ?? charStyleRp?.RunFonts?.HighAnsi?.Value ?? family;
                         // inherit bold/italic from character style if direct run props didn't set them
-                        if (!isBold) isBold = chRpCF?.Bold != null || chRpCF?.BoldComplexScript != null;
-                        if (!isItalic) isItalic = chRpCF?.Italic != null || chRpCF?.ItalicComplexScript != null;
+                        if (!isBold) isBold = charStyleRp?.Bold != null || charStyleRp?.BoldComplexScript != null;
+                        if (!isItalic) isItalic = charStyleRp?.Italic != null || charStyleRp?.ItalicComplexScript != null;
                     }
                     if (string.IsNullOrEmpty(family))
                     {
-                        var parRpCF = GetParagraphStyleRunProperties(paragraph, wordDoc);
-                        family = parRpCF?.RunFonts?.Ascii?.Value ?? parRpCF?.RunFonts?.HighAnsi?.Value ?? "Arial";
+                        var paraStyleRp = GetParagraphStyleRunProperties(paragraph, wordDoc);
+                        family = paraStyleRp?.RunFonts?.Ascii?.Value ?? paraStyleRp?.RunFonts?.HighAnsi?.Value ?? "Arial";
                         // inherit bold/italic from paragraph style as a last resort
-                        if (!isBold) isBold = parRpCF?.Bold != null || parRpCF?.BoldComplexScript != null;
-                        if (!isItalic) isItalic = parRpCF?.Italic != null || parRpCF?.ItalicComplexScript != null;
+                        if (!isBold) isBold = paraStyleRp?.Bold != null || paraStyleRp?.BoldComplexScript != null;
+                        if (!isItalic) isItalic = paraStyleRp?.Italic != null || paraStyleRp?.ItalicComplexScript != null;
                     }
 
                     // pick STYLE with bold+italic intact
@@ -574,13 +574,13 @@ namespace HelloWorldLibrary
                         if (brRun != null) brush = brRun;
                         else
                         {
-                            var wordRpCF = GetRunStyleRunProperties(run, wordDoc);
-                            var brCh = BrushFromWordColor(wordRpCF?.Color);
+                            var charStyleRp = GetRunStyleRunProperties(run, wordDoc);
+                            var brCh = BrushFromWordColor(charStyleRp?.Color);
                             if (brCh != null) brush = brCh;
                             else
                             {
-                                var parRpCF2 = GetParagraphStyleRunProperties(paragraph, wordDoc);
-                                var brPar = BrushFromWordColor(parRpCF2?.Color);
+                                var paraStyleRp = GetParagraphStyleRunProperties(paragraph, wordDoc);
+                                var brPar = BrushFromWordColor(paraStyleRp?.Color);
                                 if (brPar != null) brush = brPar;
                             }
                         }
